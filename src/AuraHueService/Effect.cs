@@ -206,7 +206,7 @@ namespace AuraHueService {
             // A colour is sent only every 4th tick (400 ms), giving 20 steps per cycle.
             if ((m_counter % 4) == 0) {
                 var hueColor = RgbFromHsv(new HSV() {
-                    hue = (int)((m_counter + 8) / 0.3125 * 1.4),
+                    hue = (int)((m_counter + 8) / 0.3125 * 1.4) % 360,
                     sat = 1.0f,
                     val = 0.698039216f
                 });
