@@ -43,19 +43,12 @@ namespace Q42.HueApi
 
     public static class HueBridgeDiscovery
     {
-        // Every locator within the fast timeout; when none finds a bridge, once more within the longest.
+        // Within the fast timeout; when no bridge answers, once more within the longest. The SSDP
+        // locator probes the same addresses, so one locator finds them all.
         public static async Task<IList<LocatedBridge>> CompleteDiscoveryAsync(TimeSpan fastTimeout, TimeSpan maxTimeout)
         {
-            IList<LocatedBridge> found = await LocateAllAsync(fastTimeout);
-            return found.Any() ? found : await LocateAllAsync(maxTimeout);
-        }
-
-        private static async Task<IList<LocatedBridge>> LocateAllAsync(TimeSpan timeout)
-        {
-            IEnumerable<LocatedBridge>[] found = await Task.WhenAll(
-                new HttpBridgeLocator().LocateBridgesAsync(timeout),
-                new NET.SSDPBridgeLocator().LocateBridgesAsync(timeout));
-            return found.SelectMany(bridges => bridges).GroupBy(bridge => bridge.IpAddress).Select(same => same.First()).ToList();
+            IEnumerable<LocatedBridge> found = await new HttpBridgeLocator().LocateBridgesAsync(fastTimeout);
+            return (found.Any() ? found : await new HttpBridgeLocator().LocateBridgesAsync(maxTimeout)).ToList();
         }
     }
 }
