@@ -271,8 +271,8 @@ namespace AuraHueService
             time_record.Start();
             bool hue_ret_flag = true;
 
-            // TurnLightsOn returns false only on a synchronous exception, so this loop spins
-            // without delay for up to 15 s.
+            // TurnLightsOn returns false while the bridge refuses the key or can't be reached, so
+            // this loop tries again without delay for up to 15 s.
             while (TurnLightsOn(true) == false)
             {
                 System.Diagnostics.Trace.WriteLine("AuraHue: TurnLights on false");
@@ -449,11 +449,10 @@ namespace AuraHueService
             {
                 LightCommand command = new LightCommand();
                 command.On = on;
-                // The send is not awaited, so true only means no exception was thrown
-                // synchronously. Errors reported by the bridge are not seen.
-                m_hueClient.SendCommandAsync(command);
-                System.Diagnostics.Trace.WriteLine("AuraHue: TurnLights ok");
-                return true;
+                // Waits for the bridge's answer, so a refused key or an unreachable bridge gives false.
+                bool ok = Success(m_hueClient.SendCommandAsync(command).GetAwaiter().GetResult());
+                System.Diagnostics.Trace.WriteLine("AuraHue: TurnLights " + (ok ? "ok" : "false"));
+                return ok;
             }
             catch (System.Exception ex)
             {
@@ -545,8 +544,7 @@ namespace AuraHueService
 
         private bool DoSendCommandAsync(LightCommand command) {
             try {
-                m_hueClient.SendCommandAsync(command);
-                return true;
+                return Success(m_hueClient.SendCommandAsync(command).GetAwaiter().GetResult());
             } catch (System.Exception ex) {
                 System.Diagnostics.Trace.WriteLine("AuraHue: SendCommandAsync abort. Due to " + ex.Message + ".");
                 return false;

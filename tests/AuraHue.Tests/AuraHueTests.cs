@@ -132,7 +132,7 @@ namespace AuraHueInterface.Tests
         }
 
         [Fact]
-        public async Task ConnectFailsWithoutLinkButtonOrScan()
+        public async Task ConnectFailsWithoutLinkButtonOrScanOrWithARefusedKey()
         {
             string address = StartBridge();
             var hue = new AuraHue();
@@ -144,6 +144,17 @@ namespace AuraHueInterface.Tests
             Task<bool> connect = Task.Run(() => hue.HueConnect(address));
             Assert.True(Until(() => hue.GetHueStatus() == 3));
             Assert.False(await connect);
+            Assert.Equal(0, hue.GetHueStatus());
+            Assert.Equal(2, hue.GetDisconnectReason());
+
+            // A reset bridge no longer knows the stored key.
+            Bridge bridge;
+            hue = Connect(out bridge);
+            address = hue.GetAvalibleBridges().Single();
+            bridge.Stop();
+            m_bridges.Add(new Bridge(address));
+            m_bridges.Last().Start();
+            Assert.False(hue.HueConnect(address));
             Assert.Equal(0, hue.GetHueStatus());
             Assert.Equal(2, hue.GetDisconnectReason());
         }
@@ -185,12 +196,14 @@ namespace AuraHueInterface.Tests
         }
 
         [Fact]
-        public void RgbColourReachesTheBridgeAsXy()
+        public void RgbColourReachesTheBridgeAsXyAndFailsWhenItIsOff()
         {
             Bridge bridge;
             var hue = Connect(out bridge);
             Assert.True(hue.SetHueRGB(255, 0, 0));
             Assert.True(Until(() => Xy(bridge) == "[0.6401,0.33]"));
+            bridge.Stop();
+            Assert.False(hue.SetHueRGB(0, 0, 255));
         }
 
         [Fact]
