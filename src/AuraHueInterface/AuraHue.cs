@@ -108,7 +108,10 @@ namespace AuraHueInterface
 
         public bool HueDisconnect()
 		{
-			return m_hue.Disconnect();
+			lock (m_hue)
+			{
+				return m_hue.Disconnect();
+			}
 		}
 
 		public int GetDisconnectReason()

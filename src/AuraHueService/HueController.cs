@@ -419,6 +419,7 @@ namespace AuraHueService
             if (m_hueClient != null)
             {
                 m_hueClient = null;
+                m_effect = null;
                 m_status = HueStatus.DISCONNECTED;
                 m_disconReason = DisconnectReason.USER_REQUESTED;
                 System.Diagnostics.Trace.WriteLine("AuraHue: Disconnected.");

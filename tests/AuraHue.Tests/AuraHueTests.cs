@@ -177,11 +177,14 @@ namespace AuraHueInterface.Tests
         {
             Bridge bridge;
             var hue = Connect(out bridge);
+            Assert.True(hue.SetHueMode(4));
             Assert.True(hue.HueDisconnect());
             Assert.Equal(0, hue.GetHueStatus());
             Assert.Equal(3, hue.GetDisconnectReason());
             Assert.False(hue.SetHueRGB(255, 0, 0));
             Assert.False(hue.TurnLightsOn());
+            Thread.Sleep(500);
+            Assert.Single(Colours(bridge, 1000));
         }
 
         [Fact]
