@@ -570,8 +570,16 @@ namespace AuraHueService
         {
             if (m_hueClient != null)
             {
-                // Re-reads the lights before every mode change, blocking on the async call.
-                EnumerateLight().GetAwaiter().GetResult();
+                // Re-reads the lights before every mode change, blocking on the async call. A bridge
+                // that can't be read leaves no lights, and the mode is not applied.
+                try
+                {
+                    EnumerateLight().GetAwaiter().GetResult();
+                }
+                catch (System.Exception ex)
+                {
+                    System.Diagnostics.Trace.WriteLine("AuraHue: EnumerateLight abort. Due to " + ex.Message + ".");
+                }
             }
             System.Diagnostics.Trace.WriteLine("AuraHue: HueController::ApplyEffect(" + effect_type + ")");
             if (m_hueClient == null || m_lights.Count() == 0)

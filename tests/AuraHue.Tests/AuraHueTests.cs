@@ -245,6 +245,8 @@ namespace AuraHueInterface.Tests
             Assert.True(hue.SetHueMode(2));
             Assert.True(Until(() => (int)State(bridge, "bri") == 254 && (int)State(bridge, "transitiontime") > 0, 5));
             Assert.True(Until(() => (int)State(bridge, "bri") == 0, 5));
+            bridge.Stop();
+            Assert.False(hue.SetHueMode(2));
         }
 
         [Fact]
