@@ -193,13 +193,13 @@ namespace AuraHueService
             try
             {
                 task = ScanCompleteBridgeAsync();
-                // Forces the scan to finish so that a failure can be logged here. task.Result is
-                // read again after the catch.
+                // Forces the scan to finish so that a failure can be logged here.
                 task.Result.Count();
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine("AuraHue: Scan abort. Due to " + ex.Message + ".");
+                return null;
             }
             GetAvalibleBridge(task.Result);
             return task.Result;
@@ -254,10 +254,9 @@ namespace AuraHueService
 
             // Check key
             GetApiKey(ip);
-            // Reads the stored database, not the scan results. An IP that was never paired makes
-            // this indexer throw.
-            string apiKey = m_bridgeDb[ip];
-            if (apiKey == string.Empty)
+            // Reads the stored database, not the scan results. An IP that was never paired has no key.
+            string apiKey;
+            if (m_bridgeDb.TryGetValue(ip, out apiKey) == false || apiKey == string.Empty)
             {
                 return false;
             }
