@@ -71,7 +71,7 @@ namespace AuraHueService {
             if (m_sleeping) {
                 if (m_counter >= 0 && m_counter < 19) {
                     LightCommand command = new LightCommand();
-                    command.Brightness = (byte)(0);
+                    command.Brightness = 0;
                     // The transition lasts until the end of the fade window. At counter 0 this is
                     // 1900 ms, and at counter 18 it is 100 ms.
                     command.TransitionTime = TimeSpan.FromMilliseconds((19 - m_counter) * 100);
@@ -87,7 +87,7 @@ namespace AuraHueService {
                     m_sleeping = false;
                 } else if (m_counter >= 28 && m_counter < 47) {
                     LightCommand command = new LightCommand();
-                    command.Brightness = (byte)(254);
+                    command.Brightness = 254;
                     // The transition runs until tick 47. For example, counter 28 gives 1900 ms.
                     command.TransitionTime = TimeSpan.FromMilliseconds((47 - m_counter) * 100);
                     command.Hue = m_hue;
@@ -135,7 +135,7 @@ namespace AuraHueService {
             RGB output = new RGB();
             // h selects a 60-degree sector from 0 to 5. A hue of 360 or more gives h 6 or higher,
             // which falls to the default case and returns black.
-            var h = (int)input.hue / 60;
+            var h = input.hue / 60;
             // f is the position within the sector, from 0 to 1. For example, hue 90 gives h 1 and
             // f 0.5.
             var f = input.hue / 60f - h;
@@ -190,7 +190,7 @@ namespace AuraHueService {
             const double maxF = 31.25;
             // Scales an external frame onto the 80-tick cycle. For example, frame 100 gives 31 and
             // frame 256 gives 80, which wraps to 0 on the next tick.
-            m_counter = (int)((double)frame * maxF / (double)100.0);
+            m_counter = (int)(frame * maxF / 100.0);
         }
 
         public override void timerhook_100ms() {
