@@ -481,7 +481,7 @@ namespace AuraHueService
                     command.Alert = Q42.HueApi.Alert.None;
                     break;
             }
-            return DoSendCommandAsync(command);
+            return DoSendCommand(command);
         }
 
         public bool Effect(int effect)
@@ -500,7 +500,7 @@ namespace AuraHueService
                     command.Effect = Q42.HueApi.Effect.None;
                     break;
             }
-            return DoSendCommandAsync(command);
+            return DoSendCommand(command);
         }
 
         // 关掉灯光
@@ -517,7 +517,7 @@ namespace AuraHueService
             {
                 LightCommand command = new LightCommand();
                 command.SetColor(new RGBColor(r, g, b));
-                return DoSendCommandAsync(command);
+                return DoSendCommand(command);
             }
             return false;
         }
@@ -537,12 +537,12 @@ namespace AuraHueService
                 command.Hue = hue;
                 command.Saturation = saturation;
                 command.Brightness = brightness;
-                return DoSendCommandAsync(command);
+                return DoSendCommand(command);
             }
             return false;
         }
 
-        private bool DoSendCommandAsync(LightCommand command) {
+        private bool DoSendCommand(LightCommand command) {
             try {
                 return Success(m_hueClient.SendCommandAsync(command).GetAwaiter().GetResult());
             } catch (System.Exception ex) {
@@ -559,7 +559,7 @@ namespace AuraHueService
                 LightCommand command = new LightCommand();
                 command.Brightness = brightness;
 
-                return DoSendCommandAsync(command);
+                return DoSendCommand(command);
             }
             return false;
         }
