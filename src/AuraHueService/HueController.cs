@@ -450,7 +450,7 @@ namespace AuraHueService
                 LightCommand command = new LightCommand();
                 command.On = on;
                 // Waits for the bridge's answer, so a refused key or an unreachable bridge gives false.
-                bool ok = Success(m_hueClient.SendCommandAsync(command).GetAwaiter().GetResult());
+                bool ok = DoSendCommand(command);
                 System.Diagnostics.Trace.WriteLine("AuraHue: TurnLights " + (ok ? "ok" : "false"));
                 return ok;
             }
